@@ -79,5 +79,28 @@ namespace iANPRcapture_motion_CShrp
             Console.Write("Example: {0} 104 - recognition of kazakh vehicle registration plates from webcam\n", fullName);
         }
 
+        static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("Run with --help to see how to use the program");
+                return 1;
+            }
+            if (args[0] == "/?" || args[0] == "--help")
+            {
+                printHelp(AppDomain.CurrentDomain.FriendlyName);
+                return 0;
+            }
+            int type_number = Convert.ToInt32(args[0]);
+            IntPtr capture = args.Length == 1 ? OCV.cvCaptureFromCAM(0) : OCV.cvCaptureFromFile(args[1]);
+            if (capture == IntPtr.Zero)
+            {
+                Console.WriteLine("Can't load file or camera");
+                return 1;
+            }
+            OCV.cvReleaseCapture(ref capture);
+            return 0;
+        }
+
     }
 }
