@@ -128,7 +128,7 @@ namespace opencvDeps
         /// back.
         /// </summary>
         [DllImport(opencvCoreName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void cvGetTextSize(IntPtr text_string, ref CvFont font, CvSize[] text_size, int[] baseline);
+        public static extern void cvGetTextSize(IntPtr text_string, ref CvFont font, [In, Out] CvSize[] text_size, int[] baseline);
 
         [DllImport(opencvCoreName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void cvRectangle(IntPtr img, CvPoint pt1, CvPoint pt2, CvScalar color, int thickness = 1, int line_type = 8, int shift = 0);
