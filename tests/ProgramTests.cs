@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using opencvDeps;
 using Xunit;
 
@@ -71,6 +72,18 @@ namespace ProgramTests
             var (code, output) = Run("104", MakeVideo());
             Assert.Equal(0, code);
             Assert.Contains("plates " + Plate, output);
+        }
+
+        [Fact]
+        public void TextSizeIsWrittenBack()
+        {
+            CvFont font = new CvFont();
+            OCV.cvInitFont(ref font, 0, 1.0, 1.0);
+            CvSize[] size = new CvSize[1];
+            IntPtr text = Marshal.StringToHGlobalAnsi(Plate);
+            OCV.cvGetTextSize(text, ref font, size, new int[1]);
+            Marshal.FreeHGlobal(text);
+            Assert.True(size[0].width > 0 && size[0].height > 0);
         }
 
         [Fact]
