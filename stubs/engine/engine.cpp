@@ -153,7 +153,10 @@ int CreateLineIntersection(Engine* e, CvPoint p1a, CvPoint p2a, CvPoint p1b, CvP
 int AddFrameToiANPRCapture(Engine* e, IplImage* image, int* all_number, CvRect* rects, char** texts)
 {
     if (!e || !image || image->depth != IPL_DEPTH_8U || (image->nChannels != 1 && image->nChannels != 3))
+    {
+        *all_number = 0;
         return 1;
+    }
     cv::Mat grey = cv::cvarrToMat(image), binary;
     if (grey.channels() == 3)
         cv::cvtColor(grey, grey, cv::COLOR_BGR2GRAY);
@@ -191,7 +194,10 @@ int AddFrameToiANPRCapture(Engine* e, IplImage* image, int* all_number, CvRect* 
 int GetNumbersInMemory(Engine* e, int* all_number, char** texts, int size_texts, CvPoint* points, int* all_point)
 {
     if (!e)
+    {
+        *all_number = *all_point = 0;
         return 1;
+    }
     int n = std::min(*all_number, (int)e->reported.size()), written = 0;
     for (int i = 0; i < n; i++)
     {
