@@ -158,9 +158,10 @@ namespace iANPRcapture_motion_CShrp
                 Console.Write("{0} frame {1}: {2} plates", res, frameNumber, AllNumber);
                 for (int j = 0; j < AllNumber; j++)
                 {
-                    Console.Write(" {0}", text(Texts, j));
+                    string plate = text(Texts, j);
+                    Console.Write(" {0}", plate);
                     OCV.cvRectangle(frame, OCV.cvPoint(Rects[j].x, Rects[j].y), OCV.cvPoint(Rects[j].x + Rects[j].width, Rects[j].y + Rects[j].height), OCV.CV_RGB(255, 0, 0), 2);
-                    OCV.cvPutText(frame, text(Texts, j), OCV.cvPoint(Rects[j].x, Rects[j].y - 5), ref font, OCV.CV_RGB(0, 255, 0));
+                    OCV.cvPutText(frame, plate, OCV.cvPoint(Rects[j].x, Rects[j].y - 5), ref font, OCV.CV_RGB(0, 255, 0));
                 }
                 Console.WriteLine();
 
@@ -177,11 +178,9 @@ namespace iANPRcapture_motion_CShrp
                         if (j > 0)
                             OCV.cvLine(frame, Points[j - 1], Points[j], OCV.CV_RGB(255, 255, 0), 2);
                     }
-                    IntPtr label = Marshal.StringToHGlobalAnsi(text(Texts, 0));
                     CvSize[] text_size = new CvSize[1];
                     int[] baseline = new int[1];
-                    OCV.cvGetTextSize(label, ref font, text_size, baseline);
-                    Marshal.FreeHGlobal(label);
+                    OCV.cvGetTextSize(Marshal.ReadIntPtr(Texts, 0), ref font, text_size, baseline);
                     CvPoint last = Points[all_point - 1];
                     OCV.cvRectangle(frame, last, OCV.cvPoint(last.x + text_size[0].width, last.y - text_size[0].height - baseline[0]), OCV.CV_RGB(255, 255, 255), -1);
                     OCV.cvPutText(frame, text(Texts, 0), OCV.cvPoint(last.x, last.y - baseline[0]), ref font, OCV.CV_RGB(0, 0, 0));
