@@ -131,7 +131,7 @@ namespace iANPRcapture_motion_CShrp
             CvFont font = new CvFont();
             OCV.cvInitFont(ref font, 0, 1.0, 1.0, 0, 2);
             CvPoint p1a = new CvPoint(), p2a = new CvPoint(), p1b = new CvPoint(), p2b = new CvPoint();
-            IntPtr Capture = IntPtr.Zero, gray = IntPtr.Zero, shown = IntPtr.Zero, writer = IntPtr.Zero, frame;
+            IntPtr anprCapture = IntPtr.Zero, gray = IntPtr.Zero, shown = IntPtr.Zero, writer = IntPtr.Zero, frame;
             bool fullType = Array.IndexOf(anprFullTypes, type_number) >= 0;
 
             for (int frameNumber = 0; (frame = OCV.cvQueryFrame(capture)) != IntPtr.Zero; frameNumber++)
@@ -143,18 +143,18 @@ namespace iANPRcapture_motion_CShrp
                     gray = OCV.cvCreateImage(size, 8, 1);
                     OCV.cvZero(gray);
                     shown = OCV.cvCreateImage(OCV.cvSize(640, 480), 8, 3);
-                    Capture = CreateiANPRCapture(1, Options, OCV.cvRect(0, 0, image.width, image.height));
-                    CreateMemoryForiANPRCapture(Capture, 5, 10, maxPlates);
+                    anprCapture = CreateiANPRCapture(1, Options, OCV.cvRect(0, 0, image.width, image.height));
+                    CreateMemoryForiANPRCapture(anprCapture, 5, 10, maxPlates);
                     p1a = OCV.cvPoint(0, image.height / 3);
                     p2a = OCV.cvPoint(image.width, image.height / 3);
                     p1b = OCV.cvPoint(0, image.height * 2 / 3);
                     p2b = OCV.cvPoint(image.width, image.height * 2 / 3);
-                    CreateLineIntersection(Capture, p1a, p2a, p1b, p2b);
+                    CreateLineIntersection(anprCapture, p1a, p2a, p1b, p2b);
                     writer = OCV.cvCreateVideoWriter(outputFile, OCV.CV_FOURCC((sbyte)'M', (sbyte)'J', (sbyte)'P', (sbyte)'G'), 25, size);
                 }
                 OCV.cvCvtColor(frame, gray, 6);
                 int AllNumber = maxPlates;
-                int res = AddFrameToiANPRCapture(Capture, fullType ? frame : gray, ref AllNumber, Rects, Texts);
+                int res = AddFrameToiANPRCapture(anprCapture, fullType ? frame : gray, ref AllNumber, Rects, Texts);
                 Console.Write("{0} frame {1}: {2} plates", res, frameNumber, AllNumber);
                 for (int j = 0; j < AllNumber; j++)
                 {
@@ -167,7 +167,7 @@ namespace iANPRcapture_motion_CShrp
 
                 AllNumber = maxPlates;
                 int all_point = Points.Length;
-                GetNumbersInMemory(Capture, ref AllNumber, Texts, Options.max_text_size, Points, ref all_point);
+                GetNumbersInMemory(anprCapture, ref AllNumber, Texts, Options.max_text_size, Points, ref all_point);
                 for (int j = 0; j < AllNumber; j++)
                     Console.WriteLine("Plate in memory: {0}", text(Texts, j));
                 if (AllNumber > 0 && all_point > 0)
@@ -195,7 +195,7 @@ namespace iANPRcapture_motion_CShrp
                     break;
             }
 
-            ReleaseiANPRCapture(ref Capture);
+            ReleaseiANPRCapture(ref anprCapture);
             OCV.cvReleaseCapture(ref capture);
             OCV.cvReleaseVideoWriter(ref writer);
             OCV.cvReleaseImage(ref gray);
